@@ -1,0 +1,116 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.ServiceProcess;
+
+namespace HttpReceiveService
+{
+    /// <summary>
+    /// Service host. The real work runs on a background task owned by HttpReceiverProc, so OnStart
+    /// returns quickly.
+    /// </summary>
+    public class Service : ServiceBase
+    {
+        private HttpReceiverProc _proc = null;
+        private System.ComponentModel.IContainer components;
+
+        public Service()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// OnStart
+        /// </summary>
+        /// <param name="args"></param>
+        protected override void OnStart(string[] args)
+        {
+            this.procStart(args);
+        }
+
+        /// <summary>
+        /// OnStop
+        /// </summary>
+        protected override void OnStop()
+        {
+            this.procStop();
+        }
+
+        /// <summary>
+        /// スレッド開始処理
+        /// </summary>
+        private void procStart(string[] args)
+        {
+            // Exceptions are logged and swallowed, so a start-up error does not fail OnStart.
+            try
+            {
+                // One processor is created per instance. It receives this service so it can stop
+                // the service itself.
+                if (this._proc == null)
+                {
+                    this._proc = new HttpReceiverProc(this);
+                    this._proc.Run();
+                }
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine(ex);
+            }
+        }
+        /// <summary>
+        /// スレッド終了処理
+        /// </summary>
+        private void procStop()
+        {
+            try
+            {
+                // This is also reached when the processor calls ServiceBase.Stop, since that call
+                // ends in OnStop.
+                if (this._proc != null)
+                {
+                    this._proc.Stop();
+                }
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine(ex);
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (this.components != null))
+            {
+                this.components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.ServiceName = "ASM300HTTPReceiveService";
+        }
+    }
+}
+
+namespace System.Net
+{
+    /// <summary>
+    /// Constants equal to the enum members, reachable through this class name.
+    /// </summary>
+    public static class SecurityProtocolTypeExtensions
+    {
+        public const SecurityProtocolType Tls12 = SecurityProtocolType.Tls12;
+        public const SecurityProtocolType Tls11 = SecurityProtocolType.Tls11;
+        public const SecurityProtocolType SystemDefault = SecurityProtocolType.SystemDefault;
+    }
+}
+
+namespace System.Security.Authentication
+{
+    public static class SslProtocolsExtensions
+    {
+        public const System.Security.Authentication.SslProtocols Tls12 = System.Security.Authentication.SslProtocols.Tls12;
+        public const System.Security.Authentication.SslProtocols Tls11 = System.Security.Authentication.SslProtocols.Tls11;
+    }
+}
