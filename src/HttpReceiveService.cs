@@ -1,4 +1,3 @@
-using Fw;
 using System;
 using System.Diagnostics;
 using System.Net.Sockets;
@@ -6,7 +5,6 @@ using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using AsDB;
 
 namespace HttpReceiveService
 {
@@ -154,7 +152,7 @@ namespace HttpReceiveService
         //-----------------------------------------------------
         // 出力
         //-----------------------------------------------------
-        static public void PrintHttp(
+        static public bool PrintHttp(
             string client,      // クライアントIP
             string method,      // メソッド
             string path,        // PATH
@@ -204,11 +202,13 @@ namespace HttpReceiveService
                     DateTime.Now.ToString("yyyyMMddHHmmssfff"),
                     method, path, httpver,
                     respstatus, useragent, resultcode));
+                return true;
             }
             catch (Exception ex)
             {
                 // Logging failures only go to Trace and are never passed back to the request path.
                 Trace.Write(ex.ToString());
+                return false;
             }
 
         }
@@ -216,7 +216,7 @@ namespace HttpReceiveService
         //-----------------------------------------------------
         // 出力
         //-----------------------------------------------------
-        static public void PrintTcp(
+        static public bool PrintTcp(
             string client,      // クライアントIP
             string log)         // 情報
         {
@@ -238,10 +238,12 @@ namespace HttpReceiveService
                     client,
                     DateTime.Now.ToString("yyyyMMddHHmmssfff"),
                     log));
+                return true;
             }
             catch (Exception ex)
             {
                 Trace.Write(ex.ToString());
+                return false;
             }
         }
 

@@ -9,7 +9,6 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using Lorvolin.Bus.Asx.FW.ExternalCommandLib.Manager;
 using Lorvolin.Bus.Asx.Gui.AsmExternalRemoteObject;
-using Lorvolin.Bus.Asx.FW.HttpCommandLib;
 using Lorvolin.Bus.Asx.FW.APLogLib;
 using System.Threading.Tasks;
 using System.Text;
@@ -17,10 +16,8 @@ using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Authentication;
 using System.Security.Cryptography;
-using Lorvolin.BusAsx.FW.AsdbAPI;
 using System.Net.Security;
 using Lorvolin.Bus.Asx.FW;
-using Lorvolin.Bus.Asx.FW.AsdbLib;
 
 namespace HttpReceiveService
 {
