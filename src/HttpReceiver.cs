@@ -861,9 +861,10 @@ namespace HttpReceiveService
         /// </summary>
         private void ipcClient()
         {
-            if (ChannelServices.GetChannel("ipc client") == null)
+            IChannel channel = new IpcClientChannel();
+            if (ChannelServices.GetChannel(channel.ChannelName) == null)
             {
-                ChannelServices.RegisterChannel(new IpcClientChannel(), true);
+                ChannelServices.RegisterChannel(channel, channel is ISecurableChannel);
             }
 
             if (_remoteobj == null)
