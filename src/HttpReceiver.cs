@@ -941,6 +941,10 @@ namespace HttpReceiveService
                     response_header_auth += Environment.NewLine;
                     response_header_auth += bshd;
                 }
+                else if (AuthenticationType == AuthenticationTypes.Basic)
+                {
+                    ret = CheckAuth_Basic(authorizations, out passed_user, out response_header_auth);
+                }
                 else
                 {
                     ret = CheckAuth_Digest(ep, method, authorizations, out passed_user, out response_header_auth);
