@@ -1,0 +1,180 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace HttpReceiveService.Tests
+{
+    public class ReceiverTests
+    {
+        [Fact]
+        public void RequestRules()
+        {
+            var receiver = TestSupport.StartReceiver(HttpReceiver.AuthenticationTypes.None);
+            try
+            {
+                Assert.StartsWith("HTTP/1.1 501 Not Implemented", TestSupport.Send(receiver, "POST / HTTP/1.1\r\n\r\n"));
+                Assert.StartsWith("HTTP/1.1 505 HTTP Version not supported", TestSupport.Send(receiver, "GET / HTTP/1.0\r\n\r\n"));
+                Assert.StartsWith("HTTP/1.1 414 URI Too Long", TestSupport.Get(receiver, "/" + new string('a', 1024)));
+                Assert.StartsWith("HTTP/1.1 400 Bad Request", TestSupport.Get(receiver, "/", "X-Long: " + new string('a', 4100)));
+                // A bad request line gets no answer, only a TCP line in the access log.
+                Assert.Equal(string.Empty, TestSupport.Send(receiver, "GET /\r\n\r\n"));
+                Assert.Matches("^TCP-\"127.0.0.1:\\d+\"-\\d{17} \"HTTP header not found.\"$", TestSupport.LogLines().Last());
+            }
+            finally
+            {
+                receiver.Stop();
+            }
+        }
+
+        [Fact]
+        public void NinthSessionGets503()
+        {
+            // Each session blocks a pool thread; enough of them are ready at once here.
+            ThreadPool.SetMinThreads(16, 16);
+            var receiver = TestSupport.StartReceiver(HttpReceiver.AuthenticationTypes.None);
+            var idle = Enumerable.Range(0, 8).Select(i => new TcpClient("127.0.0.1", receiver.Port)).ToList();
+            try
+            {
+                // The listener takes one connection each 100 ms; the idle ones wait 2 s for a line.
+                Thread.Sleep(1000);
+                Assert.StartsWith("HTTP/1.1 503 Service Unavailable", TestSupport.Get(receiver, "/"));
+            }
+            finally
+            {
+                idle.ForEach(c => c.Close());
+                receiver.Stop();
+            }
+        }
+
+        [Fact]
+        public void DigestChallengeAndLockoutAfterTenFailures()
+        {
+            var receiver = TestSupport.StartReceiver(HttpReceiver.AuthenticationTypes.Digest);
+            try
+            {
+                string challenge = TestSupport.Get(receiver, "/cgi-bin/asmform.cgi");
+                Assert.StartsWith("HTTP/1.1 401 Unauthorized", challenge);
+                Assert.Matches("WWW-Authenticate: Digest realm=\"WV-ASM300\", nonce=\"[0-9A-Fa-f]{32}\", stale=\"false\", algorithm=MD5, qop=\"auth\"", challenge);
+
+                for (int i = 0; i < 10; i++)
+                {
+                    string wrong = TestSupport.Get(receiver, "/cgi-bin/asmform.cgi", TestSupport.DigestHeader(challenge, "/cgi-bin/asmform.cgi", "00000001", "wrong"));
+                    Assert.StartsWith("HTTP/1.1 401 Unauthorized", wrong);
+                }
+                string right = TestSupport.DigestHeader(challenge, "/cgi-bin/asmform.cgi", "00000001");
+                Assert.StartsWith("HTTP/1.1 403 Forbidden", TestSupport.Get(receiver, "/cgi-bin/asmform.cgi", right));
+            }
+            finally
+            {
+                receiver.Stop();
+            }
+        }
+
+        [Fact]
+        public void UnreachableGuiGets500()
+        {
+            var receiver = TestSupport.StartReceiver(HttpReceiver.AuthenticationTypes.None);
+            try
+            {
+                Assert.StartsWith("HTTP/1.1 500 Internal Server Error", TestSupport.Get(receiver, "/cgi-bin/asmform.cgi?MSG=Global"));
+            }
+            finally
+            {
+                receiver.Stop();
+            }
+        }
+
+        [Fact]
+        public void HttpsAnswersOverTls12()
+        {
+            var receiver = TestSupport.StartReceiver(HttpReceiver.AuthenticationTypes.None, secure: true);
+            try
+            {
+                byte[] request = Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\n\r\n");
+                using (var client = new TcpClient("127.0.0.1", receiver.Port))
+                using (var ssl = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true))
+                {
+                    ssl.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
+                    ssl.Write(request, 0, request.Length);
+                    Assert.Equal(SslProtocols.Tls12, ssl.SslProtocol);
+                    Assert.StartsWith("HTTP/1.1 501 Not Implemented", new StreamReader(ssl).ReadToEnd());
+                }
+            }
+            finally
+            {
+                receiver.Stop();
+            }
+        }
+
+        [Fact]
+        public void AccessLogHttpLineAndRotation()
+        {
+            var receiver = TestSupport.StartReceiver(HttpReceiver.AuthenticationTypes.None);
+            try
+            {
+                TestSupport.Send(receiver, "HEAD /x HTTP/1.0\r\n\r\n");
+                Assert.Matches("^HTTP-\"127.0.0.1:\\d+\"-\\d{17} \"HEAD /x HTTP/1.0\" \"505 HTTP Version not supported\" \"\" \",,,,,\"$", TestSupport.LogLines().Last());
+            }
+            finally
+            {
+                receiver.Stop();
+            }
+
+            // Size 0 rotates on every line; copies are named by the second, so the lines are a
+            // second apart. Past two copies the oldest is deleted.
+            AccessLog.EachFileSize = 0;
+            AccessLog.MaxRecentLogCnt = 2;
+            try
+            {
+                foreach (var line in new[] { "first", "second", "third" })
+                {
+                    Thread.Sleep(1100);
+                    AccessLog.PrintTcp("client", line);
+                }
+            }
+            finally
+            {
+                AccessLog.EachFileSize = 10;
+                AccessLog.MaxRecentLogCnt = 5;
+            }
+            var copies = Directory.GetFiles(TestSupport.LogFolder, "access_log_*.log").OrderBy(f => f).Select(File.ReadAllText).ToArray();
+            Assert.Equal(2, copies.Length);
+            Assert.Contains("\"first\"", copies[0]);
+            Assert.Contains("\"second\"", copies[1]);
+            Assert.Contains("\"third\"", TestSupport.LogLines().Single());
+        }
+
+        [Fact]
+        public void WatchdogCutsSessionsOlderThanAMinute()
+        {
+            var receiver = TestSupport.StartReceiver(HttpReceiver.AuthenticationTypes.None);
+            try
+            {
+                using (var client = new TcpClient("127.0.0.1", receiver.Port))
+                {
+                    var started = DateTime.UtcNow;
+                    var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
+                    writer.Write("GET / HTTP/1.1\r\n");
+                    // Each header line comes within the 2 s read timeout, so only the watchdog
+                    // ends the session.
+                    while (!client.Client.Poll(1500000, SelectMode.SelectRead) && DateTime.UtcNow - started < TimeSpan.FromSeconds(90))
+                    {
+                        writer.Write("X-A: b\r\n");
+                    }
+                    Assert.InRange((DateTime.UtcNow - started).TotalSeconds, 60, 75);
+                    Assert.Equal(0, client.Client.Available);
+                }
+            }
+            finally
+            {
+                receiver.Stop();
+            }
+        }
+    }
+}
