@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Net.Security;
@@ -35,19 +36,36 @@ namespace HttpReceiveService.Tests
         [Fact]
         public void NinthSessionGets503()
         {
-            // Each session blocks a pool thread; enough of them are ready at once here.
-            ThreadPool.SetMinThreads(16, 16);
             var receiver = TestSupport.StartReceiver(HttpReceiver.AuthenticationTypes.None);
-            var idle = Enumerable.Range(0, 8).Select(i => new TcpClient("127.0.0.1", receiver.Port)).ToList();
+            var sessions = Enumerable.Range(0, 8).Select(i => new TcpClient("127.0.0.1", receiver.Port)).ToList();
+            var writers = sessions.Select(c => new StreamWriter(c.GetStream()) { AutoFlush = true }).ToList();
+            writers.ForEach(w => w.Write("GET / HTTP/1.1\r\n"));
+            // The eight sessions stay open with a header line each half second (within the 2 s
+            // read timeout) while Mono's thread pool takes them up one by one.
+            bool done = false;
+            var keeper = new Thread(() =>
+            {
+                while (!Volatile.Read(ref done))
+                {
+                    writers.ForEach(w => w.Write("X-A: b\r\n"));
+                    Thread.Sleep(500);
+                }
+            });
+            keeper.Start();
             try
             {
-                // The listener takes one connection each 100 ms; the idle ones wait 2 s for a line.
-                Thread.Sleep(1000);
+                var taken = (ICollection)TestSupport.Member(receiver, "_recvTaskList");
+                for (int i = 0; i < 300 && taken.Count < 8; i++)
+                {
+                    Thread.Sleep(100);
+                }
                 Assert.StartsWith("HTTP/1.1 503 Service Unavailable", TestSupport.Get(receiver, "/"));
             }
             finally
             {
-                idle.ForEach(c => c.Close());
+                Volatile.Write(ref done, true);
+                keeper.Join();
+                sessions.ForEach(c => c.Close());
                 receiver.Stop();
             }
         }
@@ -96,19 +114,27 @@ namespace HttpReceiveService.Tests
             var receiver = TestSupport.StartReceiver(HttpReceiver.AuthenticationTypes.None, secure: true);
             try
             {
-                byte[] request = Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\n\r\n");
-                using (var client = new TcpClient("127.0.0.1", receiver.Port))
-                using (var ssl = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true))
-                {
-                    ssl.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
-                    ssl.Write(request, 0, request.Length);
-                    Assert.Equal(SslProtocols.Tls12, ssl.SslProtocol);
-                    Assert.StartsWith("HTTP/1.1 501 Not Implemented", new StreamReader(ssl).ReadToEnd());
-                }
+                // The receiver reads only what arrives within about 20 ms of the handshake, so the
+                // client's code runs once before the exchange that is checked.
+                HttpsExchange(receiver);
+                Assert.StartsWith("HTTP/1.1 501 Not Implemented", HttpsExchange(receiver));
             }
             finally
             {
                 receiver.Stop();
+            }
+        }
+
+        private static string HttpsExchange(HttpReceiver receiver)
+        {
+            byte[] request = Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\n\r\n");
+            using (var client = new TcpClient("127.0.0.1", receiver.Port))
+            using (var ssl = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true))
+            {
+                ssl.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
+                ssl.Write(request, 0, request.Length);
+                Assert.Equal(SslProtocols.Tls12, ssl.SslProtocol);
+                return new StreamReader(ssl).ReadToEnd();
             }
         }
 

@@ -36,7 +36,7 @@ namespace HttpReceiveService.Tests
 
             Assert.Contains("License is invalid. End service.", output.ToString());
             Assert.Contains("Stop HttpReceiveService", output.ToString());
-            Assert.Null(TestSupport.Get(TestSupport.Get(service, "_proc"), "_httpserver"));
+            Assert.Null(TestSupport.Member(TestSupport.Member(service, "_proc"), "_httpserver"));
         }
 
         [Fact]
@@ -51,22 +51,22 @@ namespace HttpReceiveService.Tests
         {
             var proc = new HttpReceiverProc(null);
             Assert.True((bool)TestSupport.Call(proc, "getSetting"));
-            var setting = TestSupport.Get(proc, "_setting");
-            Assert.Equal(true, TestSupport.Get(setting, "EnableExternalConnection"));
-            Assert.Equal(8080, TestSupport.Get(setting, "Port"));
-            Assert.Equal(false, TestSupport.Get(setting, "SecureEnable"));
-            Assert.Equal(HttpReceiver.AuthenticationTypes.Digest, TestSupport.Get(setting, "AuthenticationType"));
-            Assert.Equal("password", ((Dictionary<string, string>)TestSupport.Get(setting, "UsernameAndPassword"))["admin"]);
-            Assert.Equal(true, TestSupport.Get(setting, "AccessLogOut"));
-            Assert.Equal(10, TestSupport.Get(setting, "AccessLogSize"));
-            Assert.Equal(5, TestSupport.Get(setting, "AccessLogFileNumber"));
+            var setting = TestSupport.Member(proc, "_setting");
+            Assert.Equal(true, TestSupport.Member(setting, "EnableExternalConnection"));
+            Assert.Equal(8080, TestSupport.Member(setting, "Port"));
+            Assert.Equal(false, TestSupport.Member(setting, "SecureEnable"));
+            Assert.Equal(HttpReceiver.AuthenticationTypes.Digest, TestSupport.Member(setting, "AuthenticationType"));
+            Assert.Equal("password", ((Dictionary<string, string>)TestSupport.Member(setting, "UsernameAndPassword"))["admin"]);
+            Assert.Equal(true, TestSupport.Member(setting, "AccessLogOut"));
+            Assert.Equal(10, TestSupport.Member(setting, "AccessLogSize"));
+            Assert.Equal(5, TestSupport.Member(setting, "AccessLogFileNumber"));
 
             SetPassword(Encrypt("test-password"));
             try
             {
                 Assert.True((bool)TestSupport.Call(proc, "getCertInfo"));
-                Assert.Equal("test-password", TestSupport.Get(setting, "CertFilePassword"));
-                Assert.EndsWith(@"\Lorvolin\ASM300\cert\ase333.pfx", (string)TestSupport.Get(setting, "CertFilePath"));
+                Assert.Equal("test-password", TestSupport.Member(setting, "CertFilePassword"));
+                Assert.EndsWith(@"\Lorvolin\ASM300\cert\ase333.pfx", (string)TestSupport.Member(setting, "CertFilePath"));
             }
             finally
             {
@@ -74,7 +74,7 @@ namespace HttpReceiveService.Tests
             }
             // No value: read, with no password, which ends the service.
             Assert.True((bool)TestSupport.Call(proc, "getCertInfo"));
-            Assert.Null(TestSupport.Get(setting, "CertFilePassword"));
+            Assert.Null(TestSupport.Member(setting, "CertFilePassword"));
         }
 
         [Fact]

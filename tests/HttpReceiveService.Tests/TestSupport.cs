@@ -108,7 +108,7 @@ namespace HttpReceiveService.Tests
             return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, null);
         }
 
-        public static object Get(object target, string name)
+        public static object Member(object target, string name)
         {
             var field = target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
             return field != null ? field.GetValue(target) : target.GetType().GetProperty(name).GetValue(target);
