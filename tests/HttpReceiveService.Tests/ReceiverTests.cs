@@ -80,7 +80,15 @@ namespace HttpReceiveService.Tests
                 Assert.StartsWith("HTTP/1.1 401 Unauthorized", challenge);
                 Assert.Matches("WWW-Authenticate: Digest realm=\"WV-ASM300\", nonce=\"[0-9A-Fa-f]{32}\", stale=\"false\", algorithm=MD5, qop=\"auth\"", challenge);
 
-                for (int i = 0; i < 10; i++)
+                // A right response to a nonce the receiver does not hold: stale, with a new nonce.
+                string unknown = TestSupport.DigestHeader("nonce=\"0123456789abcdef0123456789abcdef\"", "/cgi-bin/asmform.cgi", "00000001");
+                string stale = TestSupport.Get(receiver, "/cgi-bin/asmform.cgi", unknown);
+                Assert.StartsWith("HTTP/1.1 401 Unauthorized", stale);
+                Assert.Contains("stale=\"true\"", stale);
+                Assert.DoesNotContain("0123456789abcdef0123456789abcdef", stale);
+
+                // That was the first failure in a row; nine more, then even the right one gets 403.
+                for (int i = 0; i < 9; i++)
                 {
                     string wrong = TestSupport.Get(receiver, "/cgi-bin/asmform.cgi", TestSupport.DigestHeader(challenge, "/cgi-bin/asmform.cgi", "00000001", "wrong"));
                     Assert.StartsWith("HTTP/1.1 401 Unauthorized", wrong);
