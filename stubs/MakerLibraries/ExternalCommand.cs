@@ -52,14 +52,15 @@ namespace Lorvolin.Bus.Asx.Gui.AsmExternalRemoteObject
                 }
             }
 
+            bool failed = string.IsNullOrEmpty(msg);
             var results = new List<ExternalControlProcessingResult>();
             foreach (MoniterId id in Enum.GetValues(typeof(MoniterId)))
             {
                 results.Add(new ExternalControlProcessingResult
                 {
                     MonId = id,
-                    Result = string.IsNullOrEmpty(msg) ? ProcessingResult.Failed : ProcessingResult.Succeeded,
-                    ErrorMessage = string.IsNullOrEmpty(msg) ? "No MSG in " + path : null
+                    Result = failed ? ProcessingResult.Failed : ProcessingResult.Succeeded,
+                    ErrorMessage = failed ? "No MSG in " + path : null
                 });
             }
             return results;
