@@ -302,7 +302,10 @@ namespace HttpReceiveService
                         _fileSize = 0;
 
                         // 現在のファイルを閉じる
+                        // The closed stream is dropped at once, so a failed rotation or reopen is
+                        // retried by the next write instead of writing to a closed stream.
                         _logStream.Close();
+                        _logStream = null;
 
                         // 古い履歴ファイルを削除
                         DeleteOldLogFile();
@@ -353,9 +356,8 @@ namespace HttpReceiveService
             string mask = String.Format("{0}_*.{1}", _logFileName, _logFileExt);
             string[] files = System.IO.Directory.GetFiles(_logPathName, mask);
             // Only one file is deleted per rotation, so lowering MaxRecentLogCnt shrinks the set
-            // one file at a time. An empty folder with a count of 0 or less would index an empty
-            // array and throw into the outer catch.
-            if (_maxRecentLogCnt <= files.Length)
+            // one file at a time. With no copies there is nothing to delete, whatever the count.
+            if (files.Length > 0 && _maxRecentLogCnt <= files.Length)
             {
                 // The timestamp "yyyy-MM-dd HH-mm-ss" sorts the same as text and as time, so the
                 // first entry after sorting is the oldest copy.

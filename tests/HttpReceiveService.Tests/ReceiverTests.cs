@@ -182,6 +182,21 @@ namespace HttpReceiveService.Tests
             Assert.Contains("\"first\"", copies[0]);
             Assert.Contains("\"second\"", copies[1]);
             Assert.Contains("\"third\"", TestSupport.LogLines().Single());
+
+            // A count of 0 with no copies left still moves the current file aside for the line.
+            Array.ForEach(Directory.GetFiles(TestSupport.LogFolder, "access_log_*.log"), File.Delete);
+            AccessLog.EachFileSize = 0;
+            AccessLog.MaxRecentLogCnt = 0;
+            try
+            {
+                AccessLog.PrintTcp("client", "fourth");
+            }
+            finally
+            {
+                AccessLog.EachFileSize = 10;
+                AccessLog.MaxRecentLogCnt = 5;
+            }
+            Assert.Contains("\"fourth\"", TestSupport.LogLines().Single());
         }
 
         [Fact]
