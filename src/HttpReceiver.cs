@@ -419,13 +419,13 @@ namespace HttpReceiveService
                                 if (client.Client != null)
                                 {
                                     byte[] peek = new byte[5];
-                                    // Two checks for decrypted data, with a 10 ms sleep after each
-                                    // one that finds nothing. If neither check sees data, the
-                                    // method returns without a reply so the session slot is freed
-                                    // at once instead of waiting for the read timeout.
+                                    // Two waits of up to the read timeout for data, with a 10 ms
+                                    // sleep after each one that finds nothing, as the request
+                                    // arrives a round trip after the handshake. If neither wait
+                                    // sees data, the method returns without a reply.
                                     for (int trycount = 0; trycount < 2; trycount++)
                                     {
-                                        if (client.Client.Available > 0)
+                                        if (client.Client.Poll(_readTimeout * 1000, SelectMode.SelectRead))
                                         {
                                             //Handshake( = 22 )または受信なしの場合は終了
                                             if (client.Client.Receive(peek, SocketFlags.Peek) <= 0 || peek[0] == 22)

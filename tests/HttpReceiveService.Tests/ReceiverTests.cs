@@ -122,27 +122,21 @@ namespace HttpReceiveService.Tests
             var receiver = TestSupport.StartReceiver(HttpReceiver.AuthenticationTypes.None, secure: true);
             try
             {
-                // The receiver reads only what arrives within about 20 ms of the handshake, so the
-                // client's code runs once before the exchange that is checked.
-                HttpsExchange(receiver);
-                Assert.StartsWith("HTTP/1.1 501 Not Implemented", HttpsExchange(receiver));
+                byte[] request = Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\n\r\n");
+                using (var client = new TcpClient("127.0.0.1", receiver.Port))
+                using (var ssl = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true))
+                {
+                    ssl.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
+                    Assert.Equal(SslProtocols.Tls12, ssl.SslProtocol);
+                    // A request that comes a while after the handshake, as over a slower link.
+                    Thread.Sleep(300);
+                    ssl.Write(request, 0, request.Length);
+                    Assert.StartsWith("HTTP/1.1 501 Not Implemented", new StreamReader(ssl).ReadToEnd());
+                }
             }
             finally
             {
                 receiver.Stop();
-            }
-        }
-
-        private static string HttpsExchange(HttpReceiver receiver)
-        {
-            byte[] request = Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\n\r\n");
-            using (var client = new TcpClient("127.0.0.1", receiver.Port))
-            using (var ssl = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true))
-            {
-                ssl.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
-                ssl.Write(request, 0, request.Length);
-                Assert.Equal(SslProtocols.Tls12, ssl.SslProtocol);
-                return new StreamReader(ssl).ReadToEnd();
             }
         }
 
