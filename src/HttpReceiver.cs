@@ -981,10 +981,11 @@ namespace HttpReceiveService
                                 //ユーザ名、パスワードはUTF-8、BASE64エンコードのはず
                                 var encoding = Encoding.UTF8;
                                 var encodedbytes = Convert.FromBase64String(items[1]);
-                                // The decoded Base64 text is expected as user:password in UTF-8.
+                                // The decoded Base64 text is expected as user:password in UTF-8,
+                                // split at the first colon, since a password may hold colons.
                                 // Fewer than two parts means no match. Invalid Base64 throws and
                                 // is caught as a mismatch.
-                                var usernameandpassword = encoding.GetString(encodedbytes).Split(new[] { ':' });
+                                var usernameandpassword = encoding.GetString(encodedbytes).Split(new[] { ':' }, 2);
                                 if (usernameandpassword.Length >= 2)
                                 {
                                     var username = usernameandpassword[0];

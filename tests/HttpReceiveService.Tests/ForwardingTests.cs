@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -59,6 +60,8 @@ namespace HttpReceiveService.Tests
                 Assert.StartsWith("HTTP/1.1 401 Unauthorized", wrong);
                 Assert.Contains("\nWWW-Authenticate: Basic realm=WV-ASM300\n", wrong);
                 Assert.DoesNotContain("Digest", wrong);
+                basic.UsernameAndPasswordSetNewDictionary(new Dictionary<string, string> { { "admin", "pass:word" } });
+                Assert.StartsWith("HTTP/1.1 200 OK", TestSupport.Get(basic, Path, TestSupport.BasicHeader("admin", "pass:word")));
 
                 Assert.StartsWith("HTTP/1.1 200 OK", TestSupport.Get(either, Path, TestSupport.BasicHeader("admin", "password")));
             }
