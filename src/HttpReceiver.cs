@@ -1165,7 +1165,8 @@ namespace HttpReceiveService
         /// Returns the stored state for a nonce, refreshing its lastaccess, or creates a new entry
         /// with a fresh nonce. It creates one when the key is empty, unknown, or idle for 180000 ms
         /// (3 minutes, a sliding window). A replaced nonce is removed, so each nonce maps to at
-        /// most one entry. Otherwise entries are removed only when Stop clears the table.
+        /// most one entry. Entries idle that long are removed whenever a new one is created, and
+        /// Stop clears the table.
         /// </summary>
         private ClsDigestAuthInfo getDigestAuthInfo(string key)
         {
@@ -1185,6 +1186,12 @@ namespace HttpReceiveService
                 }
                 if (isnew)
                 {
+                    foreach (var oldkey in new List<string>(_digestAuthInfo.Keys))
+                    {
+                        if (DateTime.UtcNow - _digestAuthInfo[oldkey].lastaccess >= TimeSpan.FromMilliseconds(_noceEffectiveDuration))
+                            _digestAuthInfo.Remove(oldkey);
+                    }
+
                     ClsDigestAuthInfo info = new ClsDigestAuthInfo();
                     info.realm = AuthenticationRealm;
                     info.stale = "false";

@@ -87,6 +87,13 @@ namespace HttpReceiveService.Tests
                 Assert.Contains("stale=\"true\"", stale);
                 Assert.DoesNotContain("0123456789abcdef0123456789abcdef", stale);
 
+                // Nonces idle past three minutes leave the table when the next challenge is made.
+                var table = (IDictionary)TestSupport.Member(receiver, "_digestAuthInfo");
+                foreach (HttpReceiver.ClsDigestAuthInfo info in table.Values)
+                    info.lastaccess = DateTime.UtcNow.AddMinutes(-3);
+                challenge = TestSupport.Get(receiver, "/cgi-bin/asmform.cgi");
+                Assert.Single(table);
+
                 // That was the first failure in a row; nine more, then even the right one gets 403.
                 for (int i = 0; i < 9; i++)
                 {
