@@ -103,6 +103,7 @@ namespace HttpReceiveService
         private object _recvTaskList_lockobj = new object();
         private object _digestAuthInfo_lockobj = new object();
         private object _contAuthErr_lockobj = new object();
+        private static object _ipc_lockobj = new object();
 
         public void Start()
         {
@@ -862,9 +863,13 @@ namespace HttpReceiveService
         private void ipcClient()
         {
             IChannel channel = new IpcClientChannel();
-            if (ChannelServices.GetChannel(channel.ChannelName) == null)
+            // Concurrent first requests would both find no channel and register it twice.
+            lock (_ipc_lockobj)
             {
-                ChannelServices.RegisterChannel(channel, channel is ISecurableChannel);
+                if (ChannelServices.GetChannel(channel.ChannelName) == null)
+                {
+                    ChannelServices.RegisterChannel(channel, channel is ISecurableChannel);
+                }
             }
 
             if (_remoteobj == null)

@@ -268,6 +268,12 @@ namespace HttpReceiveService
                 this._httpserver.CertFilePath = this._setting.CertFilePath;
                 this._httpserver.CertFilePassword = this._setting.CertFilePassword;
 
+                // A stop during this pass found no receiver to stop, so none is started after it.
+                if (ct.IsCancellationRequested)
+                {
+                    break;
+                }
+
                 // A successful start ends the loop; if every attempt fails, the method returns
                 // without a receiver.
                 this._httpserver.Start();

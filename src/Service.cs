@@ -41,7 +41,8 @@ namespace HttpReceiveService
         /// </summary>
         private void procStart(string[] args)
         {
-            // Exceptions are logged and swallowed, so a start-up error does not fail OnStart.
+            // Exceptions are logged and passed on, so a start-up error fails OnStart and a later
+            // start creates the processor again.
             try
             {
                 // One processor is created per instance. It receives this service so it can stop
@@ -55,6 +56,8 @@ namespace HttpReceiveService
             catch (Exception ex)
             {
                 Trace.WriteLine(ex);
+                this._proc = null;
+                throw;
             }
         }
         /// <summary>
