@@ -172,32 +172,23 @@ namespace HttpReceiveService.Tests
                     Thread.Sleep(1100);
                     AccessLog.PrintTcp("client", line);
                 }
-            }
-            finally
-            {
-                AccessLog.EachFileSize = 10;
-                AccessLog.MaxRecentLogCnt = 5;
-            }
-            var copies = Directory.GetFiles(TestSupport.LogFolder, "access_log_*.log").OrderBy(f => f).Select(File.ReadAllText).ToArray();
-            Assert.Equal(2, copies.Length);
-            Assert.Contains("\"first\"", copies[0]);
-            Assert.Contains("\"second\"", copies[1]);
-            Assert.Contains("\"third\"", TestSupport.LogLines().Single());
+                var copies = Directory.GetFiles(TestSupport.LogFolder, "access_log_*.log").OrderBy(f => f).Select(File.ReadAllText).ToArray();
+                Assert.Equal(2, copies.Length);
+                Assert.Contains("\"first\"", copies[0]);
+                Assert.Contains("\"second\"", copies[1]);
+                Assert.Contains("\"third\"", TestSupport.LogLines().Single());
 
-            // A count of 0 with no copies left still moves the current file aside for the line.
-            Array.ForEach(Directory.GetFiles(TestSupport.LogFolder, "access_log_*.log"), File.Delete);
-            AccessLog.EachFileSize = 0;
-            AccessLog.MaxRecentLogCnt = 0;
-            try
-            {
+                // A count of 0 with no copies left still moves the current file aside for the line.
+                Array.ForEach(Directory.GetFiles(TestSupport.LogFolder, "access_log_*.log"), File.Delete);
+                AccessLog.MaxRecentLogCnt = 0;
                 AccessLog.PrintTcp("client", "fourth");
+                Assert.Contains("\"fourth\"", TestSupport.LogLines().Single());
             }
             finally
             {
                 AccessLog.EachFileSize = 10;
                 AccessLog.MaxRecentLogCnt = 5;
             }
-            Assert.Contains("\"fourth\"", TestSupport.LogLines().Single());
         }
 
         [Fact]
