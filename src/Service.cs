@@ -95,25 +95,3 @@ namespace HttpReceiveService
         }
     }
 }
-
-namespace System.Net
-{
-    /// <summary>
-    /// Constants equal to the enum members, reachable through this class name.
-    /// </summary>
-    public static class SecurityProtocolTypeExtensions
-    {
-        public const SecurityProtocolType Tls12 = SecurityProtocolType.Tls12;
-        public const SecurityProtocolType Tls11 = SecurityProtocolType.Tls11;
-        public const SecurityProtocolType SystemDefault = SecurityProtocolType.SystemDefault;
-    }
-}
-
-namespace System.Security.Authentication
-{
-    public static class SslProtocolsExtensions
-    {
-        public const System.Security.Authentication.SslProtocols Tls12 = System.Security.Authentication.SslProtocols.Tls12;
-        public const System.Security.Authentication.SslProtocols Tls11 = System.Security.Authentication.SslProtocols.Tls11;
-    }
-}
