@@ -152,7 +152,7 @@ namespace HttpReceiveService
         //-----------------------------------------------------
         // 出力
         //-----------------------------------------------------
-        static public bool PrintHttp(
+        static public void PrintHttp(
             string client,      // クライアントIP
             string method,      // メソッド
             string path,        // PATH
@@ -202,13 +202,11 @@ namespace HttpReceiveService
                     DateTime.Now.ToString("yyyyMMddHHmmssfff"),
                     method, path, httpver,
                     respstatus, useragent, resultcode));
-                return true;
             }
             catch (Exception ex)
             {
                 // Logging failures only go to Trace and are never passed back to the request path.
                 Trace.Write(ex.ToString());
-                return false;
             }
 
         }
@@ -216,7 +214,7 @@ namespace HttpReceiveService
         //-----------------------------------------------------
         // 出力
         //-----------------------------------------------------
-        static public bool PrintTcp(
+        static public void PrintTcp(
             string client,      // クライアントIP
             string log)         // 情報
         {
@@ -238,12 +236,10 @@ namespace HttpReceiveService
                     client,
                     DateTime.Now.ToString("yyyyMMddHHmmssfff"),
                     log));
-                return true;
             }
             catch (Exception ex)
             {
                 Trace.Write(ex.ToString());
-                return false;
             }
         }
 

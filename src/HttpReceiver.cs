@@ -168,7 +168,7 @@ namespace HttpReceiveService
 
                 //起動エラー時はサービス自体を終了
                 string strerr = exs.Message;
-                var log_status = AccessLog.PrintTcp(string.Empty, strerr);
+                AccessLog.PrintTcp(string.Empty, strerr);
                 serviceStop();
             }
             catch (Exception ex)
@@ -351,11 +351,11 @@ namespace HttpReceiveService
                             string strerr = "Client accept failed.";
                             try
                             {
-                                var log_status = AccessLog.PrintTcp(getAddrPort((IPEndPoint)client.Client.RemoteEndPoint), strerr);
+                                AccessLog.PrintTcp(getAddrPort((IPEndPoint)client.Client.RemoteEndPoint), strerr);
                             }
                             catch (Exception)
                             {
-                                var log_status = AccessLog.PrintTcp(string.Empty, strerr);
+                                AccessLog.PrintTcp(string.Empty, strerr);
                             }
                         }
                     }
@@ -462,11 +462,11 @@ namespace HttpReceiveService
                                 string strerr = "Server certificate invalid.";
                                 try
                                 {
-                                    var log_status = AccessLog.PrintTcp(getAddrPort((IPEndPoint)client.Client.RemoteEndPoint), strerr);
+                                    AccessLog.PrintTcp(getAddrPort((IPEndPoint)client.Client.RemoteEndPoint), strerr);
                                 }
                                 catch (Exception)
                                 {
-                                    var log_status = AccessLog.PrintTcp(string.Empty, strerr);
+                                    AccessLog.PrintTcp(string.Empty, strerr);
                                 }
                             }
                         }
@@ -488,11 +488,11 @@ namespace HttpReceiveService
                     string strerr = "Could not get client stream.";
                     try
                     {
-                        var log_status = AccessLog.PrintTcp(getAddrPort((IPEndPoint)client.Client.RemoteEndPoint), strerr);
+                        AccessLog.PrintTcp(getAddrPort((IPEndPoint)client.Client.RemoteEndPoint), strerr);
                     }
                     catch (Exception)
                     {
-                        var log_status = AccessLog.PrintTcp(string.Empty, strerr);
+                        AccessLog.PrintTcp(string.Empty, strerr);
                     }
                 }
             }
@@ -527,7 +527,7 @@ namespace HttpReceiveService
                 //1行目が不正ならバッドリクエスト
                 if (string.IsNullOrEmpty(method) || string.IsNullOrEmpty(path) || string.IsNullOrEmpty(ver))
                 {
-                    var log_status = AccessLog.PrintTcp(getAddrPort(ep), "HTTP header not found.");
+                    AccessLog.PrintTcp(getAddrPort(ep), "HTTP header not found.");
                     // A missing or malformed request line is only logged, and the connection
                     // closes without any HTTP response.
                     return;
@@ -646,7 +646,7 @@ namespace HttpReceiveService
             }
             catch (IOException)
             {
-                var log_status = AccessLog.PrintTcp(getAddrPort(ep), "IO Exception occuered.");
+                AccessLog.PrintTcp(getAddrPort(ep), "IO Exception occuered.");
             }
             catch (Exception ex)
             {
@@ -853,7 +853,7 @@ namespace HttpReceiveService
                 if (method == "GET")
                     sw.WriteLine(content);
             }
-            var log_status = AccessLog.PrintHttp(getAddrPort(ep), method, path, httpver, scode, ua, resultcode);
+            AccessLog.PrintHttp(getAddrPort(ep), method, path, httpver, scode, ua, resultcode);
         }
         #endregion
 
