@@ -438,8 +438,8 @@ namespace HttpReceiveService
                                             // does not close the SslStream, which its own using
                                             // block owns. The writer's UTF-8 encoding emits no BOM
                                             // and throws on invalid characters.
-                                            using (var sr = new StreamReader(ssl, Encoding.UTF8, true, _cgiMaxLength, true))
-                                            using (var sw = new StreamWriter(ssl, new UTF8Encoding(false, true), _cgiMaxLength, true))
+                                            using (var sr = new StreamReader(ssl, Encoding.UTF8, true, 1024, true))
+                                            using (var sw = new StreamWriter(ssl, new UTF8Encoding(false, true), 1024, true))
                                             {
                                                 receiveProcessSubSub((IPEndPoint)client.Client.RemoteEndPoint, sr, sw, ct, err);
                                                 ct.ThrowIfCancellationRequested();
@@ -447,7 +447,7 @@ namespace HttpReceiveService
                                             }
                                         }
 
-                                        Thread.Sleep(_contAuthErrLimit);
+                                        Thread.Sleep(10);
                                     }
 
                                     //リトライしても未通信であるとき
