@@ -721,7 +721,7 @@ namespace HttpReceiveService
                 {
                     if (rsp.MonId == MoniterId.Global)
                     {
-                        ret_str = ret_str += rsp.Result;
+                        ret_str += rsp.Result;
                         break;
                     }
                 }
@@ -732,7 +732,7 @@ namespace HttpReceiveService
                 {
                     if (rsp.MonId == MoniterId.Operation)
                     {
-                        ret_str = ret_str += rsp.Result;
+                        ret_str += rsp.Result;
                         break;
                     }
                 }
@@ -745,7 +745,7 @@ namespace HttpReceiveService
                 {
                     if (rsp.MonId == MoniterId.LiveMonitor1)
                     {
-                        ret_str = ret_str += rsp.Result;
+                        ret_str += rsp.Result;
                         break;
                     }
                 }
@@ -755,7 +755,7 @@ namespace HttpReceiveService
                 {
                     if (rsp.MonId == MoniterId.LiveMonitor2)
                     {
-                        ret_str = ret_str += rsp.Result;
+                        ret_str += rsp.Result;
                         break;
                     }
                 }
@@ -765,7 +765,7 @@ namespace HttpReceiveService
                 {
                     if (rsp.MonId == MoniterId.LiveMonitor3)
                     {
-                        ret_str = ret_str += rsp.Result;
+                        ret_str += rsp.Result;
                         break;
                     }
                 }
@@ -775,7 +775,7 @@ namespace HttpReceiveService
                 {
                     if (rsp.MonId == MoniterId.LiveMonitor4)
                     {
-                        ret_str = ret_str += rsp.Result;
+                        ret_str += rsp.Result;
                         break;
                     }
                 }
