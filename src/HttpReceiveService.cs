@@ -51,9 +51,9 @@ namespace HttpReceiveService
                     // Clear the field before disposing so a repeated Dispose does not touch the
                     // task again. Task.Dispose throws on an unfinished task, and that exception is
                     // swallowed here.
-                    Task aa = _t;
+                    Task task = _t;
                     _t = null;
-                    aa.Dispose();
+                    task.Dispose();
                 }
             }
             catch (Exception)

@@ -208,14 +208,10 @@ namespace HttpReceiveService
             {
                 try
                 {
-
                     var tm = _tm;
                     _tm = null;
                     if (tm.cts != null)
                         tm.cts.Cancel();
-
-                    tm = null;
-
                 }
                 catch (Exception ex)
                 {
@@ -227,14 +223,10 @@ namespace HttpReceiveService
             {
                 try
                 {
-
                     var tm = _tmWatchDog;
                     _tmWatchDog = null;
                     if (tm.cts != null)
                         tm.cts.Cancel();
-
-                    tm = null;
-
                 }
                 catch (Exception ex)
                 {
@@ -251,8 +243,6 @@ namespace HttpReceiveService
                     _recvTaskList.Remove(tm);
                     if (tm.cts != null)
                         tm.cts.Cancel();
-
-                    tm = null;
                 }
             }
 
@@ -261,7 +251,6 @@ namespace HttpReceiveService
             {
                 if (_cert != null)
                 {
-                    var cert = _cert;
                     _cert = null;
                 }
             }
