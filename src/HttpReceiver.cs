@@ -75,9 +75,9 @@ namespace HttpReceiveService
         private const int _loopInterval = 100;
         private const int _recvTaskMax = 8;
         private const int _tcplistenerbacklog = 8;
-        private const SslProtocols _sslprotcols = SslProtocols.Tls12;
+        private const SslProtocols _sslProtocols = SslProtocols.Tls12;
         private const int _nonceWidth = 32;
-        private const int _noceEffectiveDuration = 180000;
+        private const int _nonceEffectiveDuration = 180000;
         private const int _readTimeout = 2000;
         private const int _writeTimeout = 2000;
         private const int _parallelTaskWatchingInterval = 10000;
@@ -93,7 +93,7 @@ namespace HttpReceiveService
         }
 
         private Dictionary<string, ClsDigestAuthInfo> _digestAuthInfo = new Dictionary<string, ClsDigestAuthInfo>();
-        private Encoding _hash_encording = Encoding.UTF8;
+        private Encoding _hashEncoding = Encoding.UTF8;
 
         private List<TaskManageClass> _recvTaskList = new List<TaskManageClass>();
         private DateTime _contAuthErrDateTime = DateTime.MinValue;
@@ -401,7 +401,7 @@ namespace HttpReceiveService
                                 // Only TLS 1.2 is accepted, and no client certificate is
                                 // requested. A failed handshake throws and ends the task without
                                 // an HTTP reply.
-                                ssl.AuthenticateAsServer(_cert, clientCertificateRequired: false, enabledSslProtocols: _sslprotcols, checkCertificateRevocation: false);
+                                ssl.AuthenticateAsServer(_cert, clientCertificateRequired: false, enabledSslProtocols: _sslProtocols, checkCertificateRevocation: false);
 
                                 ct.ThrowIfCancellationRequested();
                                 //上記のAuthenticateAsServerを通るとClientプロパティがnullになるケースがある
@@ -1172,7 +1172,7 @@ namespace HttpReceiveService
                 {
                     if (_digestAuthInfo.ContainsKey(key))
                     {
-                        if (DateTime.UtcNow - _digestAuthInfo[key].lastaccess < TimeSpan.FromMilliseconds(_noceEffectiveDuration))
+                        if (DateTime.UtcNow - _digestAuthInfo[key].lastaccess < TimeSpan.FromMilliseconds(_nonceEffectiveDuration))
                         {
                             isnew = false;
                         }
@@ -1182,7 +1182,7 @@ namespace HttpReceiveService
                 {
                     foreach (var oldkey in new List<string>(_digestAuthInfo.Keys))
                     {
-                        if (DateTime.UtcNow - _digestAuthInfo[oldkey].lastaccess >= TimeSpan.FromMilliseconds(_noceEffectiveDuration))
+                        if (DateTime.UtcNow - _digestAuthInfo[oldkey].lastaccess >= TimeSpan.FromMilliseconds(_nonceEffectiveDuration))
                             _digestAuthInfo.Remove(oldkey);
                     }
 
@@ -1289,7 +1289,7 @@ namespace HttpReceiveService
         }
         private string MD5String(string src)
         {
-            var bytes = _hash_encording.GetBytes(src);
+            var bytes = _hashEncoding.GetBytes(src);
             StringBuilder sb = new StringBuilder();
             using (MD5 md = MD5.Create())
             {

@@ -80,20 +80,20 @@ namespace HttpReceiveService
             // Only one worker task is started; calling Run while _tm is set does nothing.
             if (this._tm == null)
             {
-                TaskManageClass tm_prv1 = new TaskManageClass(null);
+                TaskManageClass tm = new TaskManageClass(null);
                 // The token goes to StartNew as well as to the loop, so a cancel issued before the
                 // task begins keeps its body from running.
-                tm_prv1.t = Task.Factory.StartNew(() =>
+                tm.t = Task.Factory.StartNew(() =>
                 {
-                    startHttpServer(tm_prv1.cts.Token);
-                }, tm_prv1.cts.Token)
+                    startHttpServer(tm.cts.Token);
+                }, tm.cts.Token)
                 .ContinueWith((t) =>
                 {
                     // The continuation runs whether the task completes, faults or is cancelled, so
                     // Dispose is called on the holder in every outcome.
-                    tm_prv1.Dispose();
+                    tm.Dispose();
                 });
-                this._tm = tm_prv1;
+                this._tm = tm;
             }
         }
 
@@ -447,13 +447,13 @@ namespace HttpReceiveService
         {
             bool ret = false;
             value = null;
-            var rkli = Microsoft.Win32.Registry.LocalMachine;
-            rkli = rkli.OpenSubKey(key);
-            if (rkli != null)
+            var regkey = Microsoft.Win32.Registry.LocalMachine;
+            regkey = regkey.OpenSubKey(key);
+            if (regkey != null)
             {
                 try
                 {
-                    var getval = rkli.GetValue(name);
+                    var getval = regkey.GetValue(name);
                     if (getval != null)
                     {
                         // A non-string value makes this cast throw, and the empty catch turns that
@@ -465,7 +465,7 @@ namespace HttpReceiveService
                 catch
                 { }
                 finally
-                { rkli.Close(); }
+                { regkey.Close(); }
             }
             return ret;
         }
