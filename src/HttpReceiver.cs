@@ -316,7 +316,7 @@ namespace HttpReceiveService
                                         }
                                     }
                                     //受信処理
-                                    receiveProcessSub(client, ct, err);
+                                    receiveClient(client, ct, err);
                                 }
                                 finally
                                 {
@@ -359,7 +359,7 @@ namespace HttpReceiveService
                 APLog.Print("HttpReceiveService", APLog.LogLevel.Debug, string.Format("{0}", ex.ToString()));
             }
         }
-        private void receiveProcessSub(TcpClient client, CancellationToken ct, InnerErrType err)
+        private void receiveClient(TcpClient client, CancellationToken ct, InnerErrType err)
         {
             ct.ThrowIfCancellationRequested();
             using (var ns = client.GetStream())
@@ -430,7 +430,7 @@ namespace HttpReceiveService
                                             using (var sr = new StreamReader(ssl, Encoding.UTF8, true, 1024, true))
                                             using (var sw = new StreamWriter(ssl, new UTF8Encoding(false, true), 1024, true))
                                             {
-                                                receiveProcessSubSub((IPEndPoint)client.Client.RemoteEndPoint, sr, sw, ct, err);
+                                                receiveRequest((IPEndPoint)client.Client.RemoteEndPoint, sr, sw, ct, err);
                                                 ct.ThrowIfCancellationRequested();
                                                 break;
                                             }
@@ -467,7 +467,7 @@ namespace HttpReceiveService
                         using (var sr = new StreamReader(ns))
                         using (var sw = new StreamWriter(ns))
                         {
-                            receiveProcessSubSub((IPEndPoint)client.Client.RemoteEndPoint, sr, sw, ct, err);
+                            receiveRequest((IPEndPoint)client.Client.RemoteEndPoint, sr, sw, ct, err);
                         }
                     }
                 }
@@ -487,7 +487,7 @@ namespace HttpReceiveService
             }
         }
 
-        private void receiveProcessSubSub(IPEndPoint ep, StreamReader sr, StreamWriter sw, CancellationToken ct, InnerErrType err)
+        private void receiveRequest(IPEndPoint ep, StreamReader sr, StreamWriter sw, CancellationToken ct, InnerErrType err)
         {
             try
             {
@@ -610,7 +610,7 @@ namespace HttpReceiveService
                 // unreachable remote object, becomes a 500.
                 try
                 {
-                    receiveProcessSubSubSub(ep, sw, ct, method, path, ver, ua);
+                    forwardCommand(ep, sw, ct, method, path, ver, ua);
                 }
                 catch (OperationCanceledException opcanex)
                 {
@@ -644,7 +644,7 @@ namespace HttpReceiveService
             return;
         }
 
-        private void receiveProcessSubSubSub(IPEndPoint ep, StreamWriter sw, CancellationToken ct, string method, string path, string ver, string ua)
+        private void forwardCommand(IPEndPoint ep, StreamWriter sw, CancellationToken ct, string method, string path, string ver, string ua)
         {
             ct.ThrowIfCancellationRequested();
 
