@@ -492,7 +492,7 @@ namespace HttpReceiveService
             try
             {
                 ct.ThrowIfCancellationRequested();
-                //除夜読み込みタイムアウト設定
+                //読み込み・書き込みタイムアウト設定
                 sr.BaseStream.ReadTimeout = _readTimeout;
                 sw.BaseStream.WriteTimeout = _writeTimeout;
 
@@ -891,7 +891,7 @@ namespace HttpReceiveService
             return new X509Certificate2(file, pass);
         }
 
-        #region basic/dgest b認証
+        #region basic/digest認証
         private bool CheckAuth(IPEndPoint ep, string method, string path, List<string> headers, out string response_header_auth, out string passed_user)
         {
             bool ret = false;
