@@ -249,10 +249,7 @@ namespace HttpReceiveService
             //サーバ証明書をクリア
             lock (_cert_lockobj)
             {
-                if (_cert != null)
-                {
-                    _cert = null;
-                }
+                _cert = null;
             }
 
 
